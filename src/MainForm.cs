@@ -984,10 +984,10 @@ namespace Foxhound
             loading.Show();
             Hide();
             string victory = Victory;
-            ProfileStatus profile = Settings.Profile;
+            ProfileStatus checkedProfile = Settings.Profile;
             // This is a background thread, so a closing launcher does not wait for the
             // preparation.
-            new Thread(delegate() { Prepare(victory, exe, console, env, fetchD3d12, profile); }) { IsBackground = true }.Start();
+            new Thread(delegate() { Prepare(victory, exe, console, env, fetchD3d12, checkedProfile); }) { IsBackground = true }.Start();
         }
 
         /// <summary>

@@ -103,7 +103,7 @@ namespace Foxhound
         // total space. Null when there is enough room, when any page file has a
         // fixed size, or when a drive cannot be read. Kept apart from the reads of
         // Windows so it can be tested on any machine.
-        static string ManagedWarning(string[] files, double ram, double now, Func<string, double[]> readDrive)
+        internal static string ManagedWarning(string[] files, double ram, double now, Func<string, double[]> readDrive)
         {
             if (files == null) return null;
             // The page files' own drives.

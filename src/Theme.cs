@@ -41,7 +41,7 @@ namespace Foxhound
             return l;
         }
 
-        public static Button Button(string text, bool accent)
+        public static Button Button(string text, bool accent = false)
         {
             return new Button
             {
