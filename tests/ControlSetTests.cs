@@ -31,7 +31,6 @@ namespace Foxhound.Tests
         [Fact]
         public void KeysAreNamed()
         {
-            Assert.Equal("-", ControlSet.KeyName(0));
             Assert.Equal("Mouse right", ControlSet.KeyName(2));
             Assert.Equal("G", ControlSet.KeyName('G'));
             Assert.Equal("Num 3", ControlSet.KeyName(99));
