@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using Xunit;
 
 namespace Foxhound.Tests
@@ -19,7 +18,7 @@ namespace Foxhound.Tests
         void SetUpDlss()
         {
             Settings.Profile = ProfileStatus.Parse(Sandbox.AllGroups);
-            store.Set("streamline_dir", Path.GetDirectoryName(Sandbox.Touch(Sandbox.Folder("sl"), "sl.interposer.dll")));
+            store.Set("streamline_dir", Sandbox.Streamline());
         }
 
         [Fact]

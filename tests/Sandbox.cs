@@ -47,6 +47,12 @@ namespace Foxhound.Tests
             return file;
         }
 
+        // A folder holding sl.interposer.dll, as Streamline's does.
+        public static string Streamline()
+        {
+            return Path.GetDirectoryName(Touch(Folder("sl"), "sl.interposer.dll"));
+        }
+
         // The launcher's own build beside the tests (not the test run's shadow copy), an unsigned PE file.
         public static string Launcher { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Foxhound.exe"); } }
 

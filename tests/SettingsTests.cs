@@ -47,7 +47,7 @@ namespace Foxhound.Tests
             Assert.Equal(ProfileStatus.Needed, Settings.ValueWhy(store, rtx, "fps", "60"));
 
             Settings.Profile = ProfileStatus.Parse(Sandbox.AllGroups);
-            store.Set("streamline_dir", Path.GetDirectoryName(Sandbox.Touch(Sandbox.Folder("sl"), "sl.interposer.dll")));
+            store.Set("streamline_dir", Sandbox.Streamline());
             store.Set("rt", "software");
             Assert.Equal("Not used while ray tracing is on", Settings.RowWhy(store, rtx, "ambient"));
             Assert.Null(Settings.RowWhy(store, rtx, "dlss"));
@@ -123,7 +123,7 @@ namespace Foxhound.Tests
         public void PlayEnvironmentFollowsTheChoices()
         {
             Settings.Profile = ProfileStatus.Parse(Sandbox.AllGroups);
-            string streamline = Path.GetDirectoryName(Sandbox.Touch(Sandbox.Folder("sl"), "sl.interposer.dll"));
+            string streamline = Sandbox.Streamline();
             store.Set("streamline_dir", streamline);
             store.Set("dlss", "quality");
             store.Set("fps", "60");

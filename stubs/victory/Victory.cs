@@ -60,10 +60,10 @@ namespace Victory
             return Env("VICTORY_CACHE_DIR") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "victory", "cache");
         }
 
-        static string Sha256(string file)
+        static string Sha256(byte[] data)
         {
             using (SHA256 sha = SHA256.Create())
-                return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(file))).Replace("-", "").ToLowerInvariant();
+                return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
         }
 
         // ----- the title profile -----
@@ -144,7 +144,7 @@ namespace Victory
             if (p.Why != null) return "PROFILE refused " + p.Why + " | " + p.File;
             string folder = Path.GetDirectoryName(p.File);
             List<string> missing = p.Tables.FindAll(t => !File.Exists(Path.Combine(folder, t + ".bin")));
-            bool same = p.Sha == Sha256(exe) || Env("VICTORY_PROFILE_ANY_EXE") == "1";
+            bool same = p.Sha == Sha256(File.ReadAllBytes(exe)) || Env("VICTORY_PROFILE_ANY_EXE") == "1";
             return "PROFILE loaded " + folder + " | groups=" + string.Join(",", p.Groups)
                 + " | tables=" + (missing.Count == 0 ? "ok" : "missing:" + string.Join(",", missing))
                 + " | bcpack=" + (Bcpack(folder) ? "ok" : "missing") + " | file=" + p.File
@@ -167,7 +167,7 @@ namespace Victory
             if (launcher == null) return Fail("VICTORY_LAUNCHER_DIR is not set");
             if (!File.Exists(file)) { Console.WriteLine("PROFILE refused the file is not there | " + file); return 1; }
             Profile p = Read(file);
-            if (p.Why == null && p.Sha != Sha256(exe) && Env("VICTORY_PROFILE_ANY_EXE") != "1")
+            if (p.Why == null && p.Sha != Sha256(File.ReadAllBytes(exe)) && Env("VICTORY_PROFILE_ANY_EXE") != "1")
                 p.Why = "it was made for another .exe (exe_sha256 differs)";
             if (p.Why != null) { Console.WriteLine("PROFILE refused " + p.Why + " | " + file); return 1; }
             string from = Path.GetDirectoryName(Path.GetFullPath(file));
@@ -197,9 +197,7 @@ namespace Victory
             {
                 FileInfo info = new FileInfo(file);
                 string name = file.Substring(folder.Length).TrimStart(Path.DirectorySeparatorChar) + "|" + info.Length + "|" + info.LastWriteTimeUtc.Ticks;
-                string record;
-                using (SHA256 sha = SHA256.Create())
-                    record = Path.Combine(records, BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(name))).Replace("-", "").Substring(0, 32));
+                string record = Path.Combine(records, Sha256(System.Text.Encoding.UTF8.GetBytes(name)).Substring(0, 32));
                 if (File.Exists(record)) continue;
                 Thread.Sleep(100);
                 File.WriteAllText(record, name);
@@ -211,10 +209,16 @@ namespace Victory
 
         static string PipelineList { get { return Path.Combine(CacheDir(), "pipelines.txt"); } }
 
+        // The pipelines the runs have met so far.
+        static List<string> KnownPipelines()
+        {
+            return File.Exists(PipelineList) ? File.ReadAllLines(PipelineList).Where(l => l.Length > 0).ToList() : new List<string>();
+        }
+
         // Compiles (records) each pipeline the runs have met; those compiled before go at once.
         static int Warm()
         {
-            List<string> known = File.Exists(PipelineList) ? File.ReadAllLines(PipelineList).Where(l => l.Length > 0).ToList() : new List<string>();
+            List<string> known = KnownPipelines();
             string compiled = Path.Combine(CacheDir(), "pipelines", Version);
             Directory.CreateDirectory(compiled);
             Console.WriteLine(known.Count + " pipelines known");
@@ -290,7 +294,7 @@ namespace Victory
 
             // Each run meets a few dozen pipelines more, which the next warm compiles.
             Directory.CreateDirectory(CacheDir());
-            int known = File.Exists(PipelineList) ? File.ReadAllLines(PipelineList).Count(l => l.Length > 0) : 0;
+            int known = KnownPipelines().Count;
             File.AppendAllLines(PipelineList, Enumerable.Range(known + 1, 24).Select(n => console + "-" + n.ToString("0000")));
 
             bool diag = string.Equals(Path.GetFileName(Application.ExecutablePath), "victory-diag.exe", StringComparison.OrdinalIgnoreCase);
