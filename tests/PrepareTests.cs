@@ -8,6 +8,7 @@ namespace Foxhound.Tests
     public class PrepareTests
     {
         readonly string launcher = Sandbox.Folder("launcher"), store = Sandbox.Folder("store"), game = Sandbox.Folder("game");
+        readonly string desktop = Sandbox.Folder("desktop");
 
         public PrepareTests()
         {
@@ -26,6 +27,7 @@ namespace Foxhound.Tests
             {
                 info.EnvironmentVariables["FOXHOUND_TEST_DIR"] = store;
                 info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+                info.EnvironmentVariables["XDG_DESKTOP_DIR"] = desktop;
             });
         }
 
@@ -43,6 +45,20 @@ namespace Foxhound.Tests
             string second = File.ReadAllText(log);
             Assert.DoesNotContain("> victory.exe shaders", second);
             Assert.Contains("> victory.exe warm", second);
+        }
+
+        [Fact]
+        public void FirstStartPutsAShortcutOnTheDesktop()
+        {
+            string output;
+            Assert.Equal(0, Foxhound("--prepare --game \"" + game + "\"", out output));
+            string link = File.ReadAllText(Path.Combine(desktop, "Foxhound.lnk"));
+            Assert.Contains("target=" + Path.Combine(launcher, "Foxhound.exe") + "\n", link);
+            Assert.Contains("folder=" + launcher + "\n", link);
+
+            // With no desktop folder, the shortcut is not made and nothing is thrown.
+            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(desktop, "missing"));
+            Assert.False(MainForm.MakeShortcut(launcher));
         }
 
         [Fact]

@@ -8,6 +8,7 @@
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
+#include "utf8.h"
 
 /* WINTRUST_FILE_INFO, field for field. */
 typedef struct {
@@ -37,26 +38,6 @@ typedef struct {
 #define WTD_CHOICE_FILE 1
 #define WTD_STATEACTION_CLOSE 2
 #define TRUST_E_NOSIGNATURE ((int32_t)0x800B0100)
-
-/* The UTF-16 path as UTF-8, for fopen. The caller frees it. */
-static char *utf8(const uint16_t *s)
-{
-    size_t n = 0;
-    while (s[n]) n++;
-    char *out = malloc(n * 3 + 1), *p = out;
-    if (out == NULL) return NULL;
-    for (size_t i = 0; i < n; i++) {
-        uint32_t c = s[i];
-        if (c >= 0xD800 && c < 0xDC00 && i + 1 < n && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
-        if (c < 0x80) *p++ = (char)c;
-        else if (c < 0x800) { *p++ = (char)(0xC0 | c >> 6); *p++ = (char)(0x80 | (c & 0x3F)); }
-        else if (c < 0x10000) { *p++ = (char)(0xE0 | c >> 12); *p++ = (char)(0x80 | (c >> 6 & 0x3F)); *p++ = (char)(0x80 | (c & 0x3F)); }
-        else { *p++ = (char)(0xF0 | c >> 18); *p++ = (char)(0x80 | (c >> 12 & 0x3F)); *p++ = (char)(0x80 | (c >> 6 & 0x3F)); *p++ = (char)(0x80 | (c & 0x3F)); }
-    }
-    *p = 0;
-    return out;
-}
 
 static int read_at(FILE *f, long at, void *into, size_t size)
 {
