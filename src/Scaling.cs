@@ -80,12 +80,13 @@ namespace Foxhound
             bool horizontal = wanted.Width + frameWidth > area.Width;
             if (vertical || horizontal)
             {
-                // The vertical bar takes width from the client area, so it is added to keep a
-                // horizontal bar from appearing as well.
+                // Each bar takes room from the client area, so it is added to keep the other bar
+                // from appearing as well.
                 int dx = vertical ? SystemInformation.VerticalScrollBarWidth : 0;
+                int dy = horizontal ? SystemInformation.HorizontalScrollBarHeight : 0;
                 f.Size = new Size(
                     Math.Min(wanted.Width + frameWidth + dx, area.Width),
-                    Math.Min(wanted.Height + frameHeight, area.Height));
+                    Math.Min(wanted.Height + frameHeight + dy, area.Height));
                 f.AutoScroll = true;
                 // The scrollable area is the full scaled client size, so every control can still
                 // be reached.

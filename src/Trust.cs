@@ -23,8 +23,8 @@ namespace Foxhound
         /// </summary>
         static readonly Dictionary<string, bool> seen = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>True when the file has a good signature whose certificate subject
-        /// says <paramref name="signer"/>.</summary>
+        /// <summary>True when the file has a good signature whose certificate's common name
+        /// is <paramref name="signer"/>.</summary>
         public static bool SignedBy(string path, string signer)
         {
             string key;
@@ -69,13 +69,16 @@ namespace Foxhound
                 Marshal.FreeHGlobal(infoPtr);
             }
 
-            // The signer is looked at only once the signature holds. Any substring of the subject
-            // matches, case ignored, so "Microsoft" also matches "Microsoft Corporation".
+            // The signer is looked at only once the signature holds. It must be the certificate's
+            // common name, alone or before a comma and the legal form, case ignored, so "Advanced
+            // Micro Devices" matches "Advanced Micro Devices, Inc." but not a subject that holds
+            // the text anywhere else.
             if (trusted)
             {
                 try
                 {
-                    trusted = X509Certificate.CreateFromSignedFile(path).Subject.IndexOf(signer, StringComparison.OrdinalIgnoreCase) >= 0;
+                    string name = new X509Certificate2(X509Certificate.CreateFromSignedFile(path)).GetNameInfo(X509NameType.SimpleName, false);
+                    trusted = name.Equals(signer, StringComparison.OrdinalIgnoreCase) || name.StartsWith(signer + ",", StringComparison.OrdinalIgnoreCase);
                 }
                 catch (System.Security.Cryptography.CryptographicException) { trusted = false; }
             }

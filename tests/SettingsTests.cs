@@ -150,15 +150,22 @@ namespace Foxhound.Tests
             Assert.False(Settings.Environment_(store, rtx, "/launcher").ContainsKey("VICTORY_FRAME_INTERVAL_MS"));
         }
 
-        [Fact]
-        public void FsrRunsWithAmdsSignedUpscaler()
+        // A new folder holding amd_fidelityfx_upscaler_dx12.dll, signed with a new certificate of this subject.
+        static string SignedUpscaler(string subject)
         {
             string sdk = Sandbox.Folder("fidelityfx-signed");
             string key = Path.Combine(sdk, "key.pem"), cert = Path.Combine(sdk, "cert.pem"), output;
             Assert.Equal(0, Sandbox.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -keyout \"" + key + "\" -out \"" + cert
-                + "\" -subj \"/O=Advanced Micro Devices, Inc./CN=Advanced Micro Devices, Inc.\"", out output));
+                + "\" -subj \"" + subject + "\"", out output));
             Assert.Equal(0, Sandbox.Run("osslsigncode", "sign -certs \"" + cert + "\" -key \"" + key + "\" -in \"" + Sandbox.Launcher
                 + "\" -out \"" + Path.Combine(sdk, "amd_fidelityfx_upscaler_dx12.dll") + "\"", out output));
+            return sdk;
+        }
+
+        [Fact]
+        public void FsrRunsWithAmdsSignedUpscaler()
+        {
+            string sdk = SignedUpscaler("/O=Advanced Micro Devices, Inc./CN=Advanced Micro Devices, Inc.");
             Card amd = new Card { Name = "AMD Radeon RX 7800 XT", Gb = 16 };
             Settings.Profile = ProfileStatus.Parse(Sandbox.AllGroups);
             store.Set("fidelityfx_dir", sdk);
@@ -169,6 +176,10 @@ namespace Foxhound.Tests
             Assert.Equal("3", env["VICTORY_FSR_VERSION"]);
             Assert.Equal("balanced", env["VICTORY_DLSS_MODE"]);
             Assert.Equal(sdk, env["VICTORY_FIDELITYFX_DIR"]);
+
+            // Another publisher's certificate that only mentions AMD elsewhere in its subject.
+            Assert.Equal("amd_fidelityfx_upscaler_dx12.dll carries no valid AMD signature",
+                Settings.FfxProblem(SignedUpscaler("/O=Other Devices Ltd/OU=Reseller of Advanced Micro Devices/CN=Other Devices Ltd")));
         }
     }
 }
