@@ -34,7 +34,7 @@ internal class LoadingForm : ScaledForm
         stage.Location = new Point(26, 66);
         bar = new ProgressBar();
         bar.Location = new Point(26, 94); bar.Size = new Size(508, 14);
-        // Stays a marquee until Show_ gets a usable count.
+        // Stays a marquee until ShowStage gets a usable count.
         bar.Style = ProgressBarStyle.Marquee; bar.MarqueeAnimationSpeed = 25;
         detail = new Label();
         detail.Font = Theme.Small; detail.ForeColor = Theme.Dim;
@@ -65,7 +65,7 @@ internal class LoadingForm : ScaledForm
 
     public void CanSkip(bool can) { skip.Visible = can; skip.Enabled = can; }
 
-    public void Show_(string stageText, string detailText, int done, int total)
+    public void ShowStage(string stageText, string detailText, int done, int total)
     {
         stage.Text = stageText;
         detail.Text = detailText;

@@ -203,7 +203,7 @@ namespace Foxhound
             Label displayLabel = Theme.Label("Display", Theme.Body, Theme.Text);
             displayLabel.Location = new Point(28, y + 5);
             displayBox = Combo(138, y, 310);
-            Opt display = Array.Find(Settings.Options(card), delegate(Opt o_) { return o_.Key == "display"; });
+            Opt display = Array.Find(Settings.Options(card), delegate(Opt x) { return x.Key == "display"; });
             displayBox.Items.AddRange(display.Names); displayBox.Tag = display;
             displayBox.SelectedIndexChanged += delegate
             {
@@ -227,7 +227,7 @@ namespace Foxhound
             play.Click += delegate { Play(); };
             Button controls = Theme.Button("Controls...");
             controls.Location = new Point(274, y + 6); controls.Width = 120;
-            controls.Click += delegate { using (ControlsForm f_ = new ControlsForm(false)) f_.ShowDialog(this); };
+            controls.Click += delegate { using (ControlsForm f = new ControlsForm(false)) f.ShowDialog(this); };
             Button logs = Theme.Button("Logs"); logs.Location = new Point(404, y + 6); logs.Width = 80;
             logs.Click += delegate
             {
@@ -424,7 +424,7 @@ namespace Foxhound
             Opt[] options = Settings.Options(card);
             Func<string, string> word = delegate(string key)
             {
-                Opt o = Array.Find(options, delegate(Opt o_) { return o_.Key == key; });
+                Opt o = Array.Find(options, delegate(Opt x) { return x.Key == key; });
                 return Settings.Short(o.NameOf(store.Get(key, o.Otherwise)));
             };
             ProfileStatus profile = Settings.Profile;
@@ -970,7 +970,7 @@ namespace Foxhound
                 status.Text = "On Windows 10 the game needs Microsoft's Direct3D 12 runtime beside victory.exe.";
                 return;
             }
-            Dictionary<string, string> env = Settings.Environment_(store, card, here);
+            Dictionary<string, string> env = Settings.GameEnvironment(store, card, here);
             env["VICTORY_GAME_DIR"] = Path.GetDirectoryName(exe);
             string console = Settings.SeriesS(store) ? "series-s" : "series-x";
 
@@ -1002,7 +1002,7 @@ namespace Foxhound
 
         void Stage(string stage, string detail, int done, int total)
         {
-            Ui(delegate { if (loading != null) loading.Show_(stage, detail, done, total); });
+            Ui(delegate { if (loading != null) loading.ShowStage(stage, detail, done, total); });
         }
 
         void PrepareFailed(string message, int code)

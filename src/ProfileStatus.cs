@@ -88,7 +88,7 @@ namespace Foxhound
         }
 
         /// <summary>Why a group is not applied, told so it can be fixed rather than guessed at.</summary>
-        public string Why_(string part)
+        public string WhyNot(string part)
         {
             // Not being loaded is reported ahead of a differing exe.
             if (!Loaded) return Needed;

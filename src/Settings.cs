@@ -359,11 +359,11 @@ namespace Foxhound {
         // Why each optional setting will not be used, or null when it is.
         public static string DlssWhy(Store s, Card card) =>
             card.Gb > 0 && !card.Nvidia ? "Needs an NVIDIA RTX card"
-            : !Profile.Upscaler ? Profile.Why_("upscaler")
+            : !Profile.Upscaler ? Profile.WhyNot("upscaler")
             : StreamlineDir(s).Length == 0 ? "Needs the Streamline SDK folder (Folders)"
             : null;
         public static string FsrWhy(Store s) =>
-            !Profile.Upscaler ? Profile.Why_("upscaler")
+            !Profile.Upscaler ? Profile.WhyNot("upscaler")
             : FfxProblem(s.Get("fidelityfx_dir", ""), FfxUpscaler) != null ? "Needs AMD's FidelityFX upscaler DLL (Folders)"
             : null;
         public static bool DlssOn(Store s, Card card) => s.Get("dlss", "balanced") != "off" && DlssWhy(s, card) == null;
@@ -374,7 +374,7 @@ namespace Foxhound {
         // AMD frame generation needs an upscaler feeding it: DLSS (except DLAA,
         // a full-size scene) or FSR upscaling.
         public static string FsrFgWhy(Store s, Card card) =>
-            !Profile.Upscaler ? Profile.Why_("upscaler")
+            !Profile.Upscaler ? Profile.WhyNot("upscaler")
             : FfxProblem(s.Get("fidelityfx_dir", ""), FfxFrameGen) != null ? "Needs AMD's FidelityFX frame generation DLLs (Folders)"
             : !((DlssOn(s, card) && s.Get("dlss", "balanced") != "dlaa") || FsrOn(s, card)) ? "Needs DLSS (not DLAA) or FSR upscaling on"
             : null;
@@ -405,8 +405,8 @@ namespace Foxhound {
 
         public static string ValueWhy(Store s, Card card, string key, string value) {
             // 1080 and 4K need no output part of the title profile; 1440 and 3440 do.
-            if (key == "resolution" && (value == "1440" || value == "3440")) return Profile.Output ? null : Profile.Why_("output");
-            if (key == "fps" && value != "title") return Profile.FrameRate ? null : Profile.Why_("frame rate");
+            if (key == "resolution" && (value == "1440" || value == "3440")) return Profile.Output ? null : Profile.WhyNot("output");
+            if (key == "fps" && value != "title") return Profile.FrameRate ? null : Profile.WhyNot("frame rate");
             // DLAA counts as DLSS on here, unlike for FSR frame generation.
             if (key == "framegen" && DlssFrames(value)) { string why = DlssWhy(s, card); return why != null ? why : (s.Get("dlss", "balanced") == "off" ? "Needs DLSS on" : null); }
             if (key == "framegen" && value == "fsr") return FsrFgWhy(s, card);
@@ -478,7 +478,7 @@ namespace Foxhound {
         // The launcher's folder, the inherited title-profile variables and the
         // player's extra lines.
         public static Dictionary<string, string> ProfileEnvironment(Store s, string here) {
-            // The first three steps of Environment_, in the same order, without the chosen
+            // The first three steps of GameEnvironment, in the same order, without the chosen
             // settings.
             var e = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             e["VICTORY_LAUNCHER_DIR"] = here;
@@ -489,7 +489,7 @@ namespace Foxhound {
         }
 
         // The settings, written for the game.
-        public static Dictionary<string, string> Environment_(Store s, Card card, string here) {
+        public static Dictionary<string, string> GameEnvironment(Store s, Card card, string here) {
             var env = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             // Every launch starts from Base, split at the first '='. Later lines override some of
             // its values: VICTORY_AMBIENT at 458, VICTORY_LEVELS_ON_DEMAND at 457 and

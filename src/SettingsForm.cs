@@ -100,7 +100,7 @@ namespace Foxhound
                     string why = Settings.DlssWhy(store, card);
                     status.Text = why == null ? "Streamline SDK set: DLSS can be used."
                                              : "Streamline SDK set. DLSS: " + Settings.Lower(why) + ".";
-                    Changed_();
+                    AfterFolderChange();
                 });
             yy += 34;
             fidelityfxBox = PathRow(inner, "FidelityFX SDK", 24, yy, contentW,
@@ -126,7 +126,7 @@ namespace Foxhound
                     bool fg = Settings.FfxProblem(found, Settings.FfxFrameGen) == null;
                     status.Text = "FidelityFX SDK set. FSR upscaling: " + (up ? "its DLL is there" : "its DLL is missing")
                         + "; FSR frame generation: " + (fg ? "its DLLs are there" : "its DLLs are missing") + ".";
-                    Changed_();
+                    AfterFolderChange();
                 });
             yy += 34;
             cacheBox = PathRow(inner, "Cache folder", 24, yy, contentW,
@@ -151,7 +151,7 @@ namespace Foxhound
                     // DefaultCacheDir rather than a fixed copy of it.
                     store.Set("cache_dir", usual ? "" : full);
                     store.Save();
-                    Changed_();
+                    AfterFolderChange();
                 });
             // The 112 makes room for the Caches button. The box then ends at 456, 12 before the
             // button at 468.
@@ -282,7 +282,7 @@ namespace Foxhound
         /// Called after any folder change: it refreshes the shown paths and the option rows, which
         /// may depend on the folders, then notifies listeners.
         /// </summary>
-        private void Changed_() { ShowPaths(); panel.Fill(); Fire(); }
+        private void AfterFolderChange() { ShowPaths(); panel.Fill(); Fire(); }
 
         private static string Gb(long bytes)
         {
@@ -308,7 +308,7 @@ namespace Foxhound
             // Saved first, so the environment handed to the tool is built from the switches as now
             // typed.
             SaveExtra();
-            Dictionary<string, string> env = Settings.Environment_(store, card, main.Here);
+            Dictionary<string, string> env = Settings.GameEnvironment(store, card, main.Here);
             // Counts first, removal later: the picker must say what a click removes.
             string[] sets = { "caches", "caches --start-over", "caches --start-over --everything" };
             long[] size = new long[3], count = new long[3];

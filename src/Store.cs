@@ -18,7 +18,7 @@ namespace Foxhound
             ? Environment.GetEnvironmentVariable("FOXHOUND_TEST_DIR")
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "foxhound");
         public static readonly string LogDir = Path.Combine(Dir, "logs");
-        static string File_ { get { return Path.Combine(Dir, "launcher.ini"); } }
+        static string FilePath { get { return Path.Combine(Dir, "launcher.ini"); } }
 
         readonly Dictionary<string, string> values = new Dictionary<string, string>();
 
@@ -32,7 +32,7 @@ namespace Foxhound
             {
                 // A missing or unreadable file gives an empty store, not an error. Lines without
                 // '=', or starting with it, are skipped, and a later duplicate key wins.
-                foreach (string line in System.IO.File.ReadAllLines(File_, Encoding.UTF8))
+                foreach (string line in File.ReadAllLines(FilePath, Encoding.UTF8))
                 {
                     int eq = line.IndexOf('=');
                     // Only the value is unescaped. The key runs up to the first '=', so a key must
@@ -130,7 +130,7 @@ namespace Foxhound
                 lines.Sort(StringComparer.Ordinal);
                 // Written without a byte order mark. Write failures are dropped, and the previous
                 // file may remain.
-                System.IO.File.WriteAllLines(File_, lines.ToArray(), new UTF8Encoding(false));
+                File.WriteAllLines(FilePath, lines.ToArray(), new UTF8Encoding(false));
             }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }

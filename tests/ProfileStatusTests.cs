@@ -19,12 +19,12 @@ namespace Foxhound.Tests
 
             ProfileStatus differs = ProfileStatus.Parse("PROFILE loaded C:\\p | groups=native_output,scene_scale | exe=differs");
             Assert.False(differs.Output);
-            Assert.Equal("The title profile is for another copy of the game's .exe", differs.Why_("output"));
+            Assert.Equal("The title profile is for another copy of the game's .exe", differs.WhyNot("output"));
 
             ProfileStatus notLoaded = ProfileStatus.Parse("PROFILE not-loaded | bcpack=missing | searched=C:\\a;C:\\b");
             Assert.Equal("not-loaded", notLoaded.State);
             Assert.Equal(new[] { "C:\\a", "C:\\b" }, notLoaded.Searched);
-            Assert.Equal(ProfileStatus.Needed, notLoaded.Why_("output"));
+            Assert.Equal(ProfileStatus.Needed, notLoaded.WhyNot("output"));
 
             ProfileStatus refused = ProfileStatus.Parse("PROFILE refused it was made for another .exe | D:\\x\\profile.toml");
             Assert.Equal("refused", refused.State);

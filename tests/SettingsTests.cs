@@ -113,7 +113,7 @@ namespace Foxhound.Tests
             store.Set("extra", "# a note\nambient = 0.5\r\nVICTORY_LOG=warn\n=no name\nno value");
             List<KeyValuePair<string, string>> lines = Settings.ExtraLines(store);
             Assert.Equal(new[] { new KeyValuePair<string, string>("VICTORY_AMBIENT", "0.5"), new KeyValuePair<string, string>("VICTORY_LOG", "warn") }, lines);
-            Dictionary<string, string> env = Settings.Environment_(store, rtx, "/launcher");
+            Dictionary<string, string> env = Settings.GameEnvironment(store, rtx, "/launcher");
             Assert.Equal("0.5", env["VICTORY_AMBIENT"]);
             Assert.Equal("warn", env["VICTORY_LOG"]);
             Assert.Equal(cache, env["VICTORY_CACHE_DIR"]);
@@ -128,7 +128,7 @@ namespace Foxhound.Tests
             store.Set("dlss", "quality");
             store.Set("fps", "60");
             store.Set("profile", "2");
-            Dictionary<string, string> env = Settings.Environment_(store, rtx, "/launcher");
+            Dictionary<string, string> env = Settings.GameEnvironment(store, rtx, "/launcher");
             Assert.Equal("1", env["VICTORY_DLSS"]);
             Assert.Equal("quality", env["VICTORY_DLSS_MODE"]);
             Assert.Equal(streamline, env["VICTORY_STREAMLINE_DIR"]);
@@ -139,7 +139,7 @@ namespace Foxhound.Tests
 
             store.Set("dlss", "off");
             store.Set("framegen", "lossless");
-            env = Settings.Environment_(store, rtx, "/launcher");
+            env = Settings.GameEnvironment(store, rtx, "/launcher");
             Assert.False(env.ContainsKey("VICTORY_DLSS"));
             Assert.Equal("windowed", env["VICTORY_DISPLAY"]);
             Assert.Equal("0", env["VICTORY_HELPER_PRIORITY"]);
@@ -147,7 +147,7 @@ namespace Foxhound.Tests
 
             // Without the profile's frame-rate part the game keeps its own 30.
             Settings.Profile = ProfileStatus.Parse("PROFILE loaded /profiles | groups=native_output,scene_scale | exe=same");
-            Assert.False(Settings.Environment_(store, rtx, "/launcher").ContainsKey("VICTORY_FRAME_INTERVAL_MS"));
+            Assert.False(Settings.GameEnvironment(store, rtx, "/launcher").ContainsKey("VICTORY_FRAME_INTERVAL_MS"));
         }
 
         // A new folder holding amd_fidelityfx_upscaler_dx12.dll, signed with a new certificate of this subject.
@@ -171,7 +171,7 @@ namespace Foxhound.Tests
             store.Set("fidelityfx_dir", sdk);
             store.Set("fsr", "3");
             store.Set("fsr_mode", "balanced");
-            Dictionary<string, string> env = Settings.Environment_(store, amd, "/launcher");
+            Dictionary<string, string> env = Settings.GameEnvironment(store, amd, "/launcher");
             Assert.Equal("1", env["VICTORY_FSR_UPSCALE"]);
             Assert.Equal("3", env["VICTORY_FSR_VERSION"]);
             Assert.Equal("balanced", env["VICTORY_DLSS_MODE"]);
