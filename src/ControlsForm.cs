@@ -47,8 +47,8 @@ namespace Foxhound
             {
                 // Rows 0 to 11 fill the left column and rows 12 to 23 the right. For example, row
                 // 13 gives column 1 and down 1, so it sits at x 464, y 116.
-                int column_of_pair = row / 12, down = row % 12;
-                int x = 24 + column_of_pair * 440, y = 84 + down * 32;
+                int column = row / 12, down = row % 12;
+                int x = 24 + column * 440, y = 84 + down * 32;
                 Label name = Theme.Label (ControlSet.Labels[row], Theme.Body, Theme.Text);
                 name.Location = new Point (x, y + 6);
                 Controls.Add (name);

@@ -147,13 +147,13 @@ namespace Foxhound
 
             Label intro = Theme.Label("Foxhound", Theme.Head, Theme.Text);
             intro.Location = new Point(28, 16);
-            Label by = Theme.Label("version " + Application.ProductVersion, Theme.Small, Theme.Dim);
-            by.AutoSize = false; by.TextAlign = ContentAlignment.TopRight;
-            by.Location = new Point(448, 28); by.Size = new Size(220, 18);
+            Label version = Theme.Label("version " + Application.ProductVersion, Theme.Small, Theme.Dim);
+            version.AutoSize = false; version.TextAlign = ContentAlignment.TopRight;
+            version.Location = new Point(448, 28); version.Size = new Size(220, 18);
             Label sub = Theme.Label("Runs Xbox Series games from a copy you own. "
                 + "No game files are included.", Theme.Small, Theme.Dim);
             sub.Location = new Point(30, 54);
-            Controls.AddRange(new Control[] { intro, by, sub });
+            Controls.AddRange(new Control[] { intro, version, sub });
 
             steps = new Label[3];
             int y = 88;

@@ -172,11 +172,11 @@ internal class OptionsPanel : Panel
 		// DLAA froze the development PC: DLSS Balanced is offered.
 		{
 		// Read after Set, so it holds the value just picked.
-		string freeze = store.Get("framegen", "0");
-		string setting = store.Get("dlss", "balanced");
-		if (o.Key == "framegen" && (freeze == "fsr" || freeze == "lossless") && (setting == "quality" || setting == "dlaa") && Settings.DlssOn(store, card))
+		string framegen = store.Get("framegen", "0");
+		string dlss = store.Get("dlss", "balanced");
+		if (o.Key == "framegen" && (framegen == "fsr" || framegen == "lossless") && (dlss == "quality" || dlss == "dlaa") && Settings.DlssOn(store, card))
 		{
-			if (MessageBox.Show(box.FindForm(), "AMD FSR 3 or Lossless Scaling frame generation together with DLSS " + (setting == "dlaa" ? "DLAA" : "Quality") +
+			if (MessageBox.Show(box.FindForm(), "AMD FSR 3 or Lossless Scaling frame generation together with DLSS " + (dlss == "dlaa" ? "DLAA" : "Quality") +
 				" froze the development PC; with DLSS Balanced it did not.\n\nSet DLSS to Balanced? (No keeps your choice.)",
 				"Foxhound", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
 				store.Set("dlss", "balanced");

@@ -137,7 +137,7 @@ namespace Foxhound
             string mode = small && SmallUltra ? "ultraperformance" : (card.Gb > 0 && card.Gb < SeriesXGb ? "performance" : (card.Gb >= 19.5 ? (resolution == "4k" ? "balanced" : "quality") : (resolution == "4k" ? "performance" : "balanced")));
             // Frame generation is left off; on RTX 40 and later cards the notes say when to turn
             // it on.
-            int graphicsCard = RtxSeries(card);
+            int rtxSeries = RtxSeries(card);
             // Null means the upscaler can be used; otherwise the string is the reason it cannot.
             string whyNoDlss = Settings.DlssWhy(store, card);
             string whyNoFsr = Settings.FsrWhy(store);
@@ -146,16 +146,16 @@ namespace Foxhound
             {
                 picks.Add(new KeyValuePair<string, string>("dlss", mode));
                 picks.Add(new KeyValuePair<string, string>("fsr", "off"));
-                if (graphicsCard >= 40 && card.Gb > 0 && card.Gb < SeriesXGb)
+                if (rtxSeries >= 40 && card.Gb > 0 && card.Gb < SeriesXGb)
                     notes.Add("Frame generation stays off: it is meant for a game that already renders a steady 30 fps, which cards with under 12 GB of memory were not shown to hold. Leave it off unless the frame-rate counter shows 30 in busy scenes.");
-                else if (graphicsCard >= 40)
+                else if (rtxSeries >= 40)
                     notes.Add("Frame generation is left off. Turn it on only if the game already renders a steady 30 fps without it (the frame-rate counter shows the rendered rate); it then shows 60 (tested on a 12 GB card: 30 rendered, 60 shown) and needs some card memory of its own.");
             }
             else
             {
                 // FSR is offered only to non-NVIDIA cards or NVIDIA cards without an RTX series,
                 // such as a GTX. An RTX card without DLSS gets FSR off and a note instead.
-                if (whyNoFsr == null && (!card.Nvidia || graphicsCard == 0))
+                if (whyNoFsr == null && (!card.Nvidia || rtxSeries == 0))
                 {
                     picks.Add(new KeyValuePair<string, string>("fsr", "auto"));
                     picks.Add(new KeyValuePair<string, string>("fsr_mode", mode));
@@ -166,9 +166,9 @@ namespace Foxhound
                     picks.Add(new KeyValuePair<string, string>("fsr", "off"));
                     // These checks only choose the note; the pick stays "off" in every case, and a
                     // case matching none of them adds no note.
-                    if (card.Nvidia && graphicsCard >= 20 && !profile.Upscaler)
+                    if (card.Nvidia && rtxSeries >= 20 && !profile.Upscaler)
                         notes.Add("DLSS needs the title profile: load it, then press this again.");
-                    else if (card.Nvidia && graphicsCard >= 20 && Settings.StreamlineDir(store).Length == 0)
+                    else if (card.Nvidia && rtxSeries >= 20 && Settings.StreamlineDir(store).Length == 0)
                         notes.Add("DLSS is not set up: choose the Streamline SDK folder (All settings, Folders), then press this again.");
                     else if (!card.Nvidia && card.Gb > 0)
                         notes.Add("No DLSS on this card. FSR upscaling needs the title profile and AMD's FidelityFX upscaler DLL (All settings, Folders); with both, press this again.");

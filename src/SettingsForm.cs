@@ -77,11 +77,11 @@ namespace Foxhound
             streamlineBox = PathRow(inner, "Streamline SDK", 24, yy, contentW,
                 delegate
                 {
-                    string keep = FolderForm.Ask(this, "The folder of NVIDIA's Streamline SDK (the one you "
+                    string chosen = FolderForm.Ask(this, "The folder of NVIDIA's Streamline SDK (the one you "
                         + "downloaded from NVIDIA and unpacked; its bin\\x64 holds " + "sl.interposer.dll).", store.Get("streamline_dir", ""), false);
-                    if (keep == null) return;
+                    if (chosen == null) return;
                     // The folder's bin\x64, one of its subfolders', or itself: whichever holds it.
-                    string found = Directory.Exists(keep) ? Settings.InterposerFolder(keep, 3) : null;
+                    string found = Directory.Exists(chosen) ? Settings.InterposerFolder(chosen, 3) : null;
                     if (found == null)
                     {
                         MessageBox.Show(this, "No sl.interposer.dll in that folder or below it.", "Foxhound",
@@ -106,12 +106,12 @@ namespace Foxhound
             fidelityfxBox = PathRow(inner, "FidelityFX SDK", 24, yy, contentW,
                 delegate
                 {
-                    string keep = FolderForm.Ask(this, "The folder of AMD's FidelityFX SDK (downloaded from "
+                    string chosen = FolderForm.Ask(this, "The folder of AMD's FidelityFX SDK (downloaded from "
                         + "AMD's GPUOpen and unpacked), or the folder holding its amd_fidelityfx_*_dx12.dll files.",
                         store.Get("fidelityfx_dir", ""), false);
-                    if (keep == null) return;
+                    if (chosen == null) return;
                     // Whichever folder holds a working set: the one named, or one below it.
-                    string found = Directory.Exists(keep) ? Settings.FfxFolder(keep, 4) : null;
+                    string found = Directory.Exists(chosen) ? Settings.FfxFolder(chosen, 4) : null;
                     string faulted = found == null ? "no amd_fidelityfx_upscaler_dx12.dll or " + "amd_fidelityfx_framegeneration_dx12.dll in that folder or below it"
                                                    : Settings.FfxProblem(found);
                     if (faulted != null)
@@ -132,21 +132,21 @@ namespace Foxhound
             cacheBox = PathRow(inner, "Cache folder", 24, yy, contentW,
                 delegate
                 {
-                    string keep = FolderForm.Ask(this, "A folder for Foxhound's caches (translated shaders, "
+                    string chosen = FolderForm.Ask(this, "A folder for Foxhound's caches (translated shaders, "
                         + "pipelines: several GB). They are made again there on the next start (once). The old folder ("
                         + Settings.DefaultCacheDir + " unless changed before) can then be deleted by hand. Choose the "
                         + "default folder to go back.", store.Get("cache_dir", ""), true);
-                    if (keep == null) return;
+                    if (chosen == null) return;
                     // Check it can be used before storing it.
                     string full;
                     // A malformed path throws in GetFullPath and an unwritable one throws in
                     // CreateDirectory. Either way nothing is stored.
-                    try { full = Path.GetFullPath(keep); Directory.CreateDirectory(full); }
-                    catch (Exception) { MessageBox.Show(this, "That folder cannot be used:\n" + keep, "Foxhound", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
-                    string afresh = full.TrimEnd(Path.DirectorySeparatorChar);
+                    try { full = Path.GetFullPath(chosen); Directory.CreateDirectory(full); }
+                    catch (Exception) { MessageBox.Show(this, "That folder cannot be used:\n" + chosen, "Foxhound", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+                    string trimmed = full.TrimEnd(Path.DirectorySeparatorChar);
                     // The match ignores case and a trailing separator, so "X\" and "x" both count
                     // as the default folder.
-                    bool usual = string.Equals(afresh, Settings.DefaultCacheDir.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
+                    bool usual = string.Equals(trimmed, Settings.DefaultCacheDir.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
                     // The default is stored as an empty value, so the cache follows
                     // DefaultCacheDir rather than a fixed copy of it.
                     store.Set("cache_dir", usual ? "" : full);
