@@ -43,7 +43,7 @@ namespace Foxhound
             Controls.AddRange (new Control[] { head, hint });
 
             // Twelve rows down, two columns across; each action gets two keys.
-            for (int row = 0; row < 24; row++)
+            for (int row = 0; row < ControlSet.Labels.Length; row++)
             {
                 // Rows 0 to 11 fill the left column and rows 12 to 23 the right. For example, row
                 // 13 gives column 1 and down 1, so it sits at x 464, y 116.
@@ -125,7 +125,7 @@ namespace Foxhound
             // Fill() raises the change events for every control it sets, which would write
             // the settings file once per key. While filling, nothing is written.
             filling = true;
-            for (int i = 0; i < 48; i++) cells[i].Text = ControlSet.KeyName (set.Keys[i]);
+            for (int i = 0; i < cells.Length; i++) cells[i].Text = ControlSet.KeyName (set.Keys[i]);
             mouse.Checked = set.Mouse;
             // NumericUpDown throws if Value is outside Minimum..Maximum, so the stored value is
             // clamped for display. A stored 7.0 shows as 5.0 and is not written back, since
@@ -176,7 +176,7 @@ namespace Foxhound
             string clashes = "";
             // A cleared binding (0) never counts as a clash. i / 2 turns a key index back into its
             // action row.
-            for (int i = 0; i < 48; i++) if (vk != 0 && i != index && set.Keys[i] == vk)
+            for (int i = 0; i < set.Keys.Length; i++) if (vk != 0 && i != index && set.Keys[i] == vk)
                 clashes += (clashes.Length > 0 ? ", " : "") + ControlSet.Labels[i / 2];
             hint.Text = clashes.Length > 0 ? ControlSet.KeyName (vk) + " is also: " + clashes + "." : "Saved.";
         }

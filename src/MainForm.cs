@@ -960,11 +960,7 @@ namespace Foxhound
                 return;
             }
             bool fetchD3d12 = D3d12Check.Missing(here, store);
-            if (fetchD3d12 && MessageBox.Show(this, "This is Windows 10. Its own Direct3D 12 refuses the root "
-                    + "signatures the game's translated shaders need, and the game would stop at the start.\n\n"
-                    + "Microsoft's newer runtime (the D3D12 Agility SDK, D3D12Core.dll) takes them. Download it now "
-                    + "from nuget.org (about 20 MB, once)?\n\nIt goes into the D3D12 folder beside victory.exe and is "
-                    + "kept only when Microsoft signed it. It is Microsoft's, under Microsoft's licence (saved beside it).",
+            if (fetchD3d12 && MessageBox.Show(this, D3d12Check.Question,
                     Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             {
                 status.Text = "On Windows 10 the game needs Microsoft's Direct3D 12 runtime beside victory.exe.";

@@ -396,8 +396,8 @@ namespace Foxhound {
                     // fg_min applies only to DLSS and FSR frame generation, not to Lossless
                     // Scaling.
                     return s.Get("framegen", "0") == "0" || s.Get("framegen", "0") == "lossless" ? "Used when DLSS or FSR frame generation is on" : null;
-                case "ambient": return Profile.Loaded ? (s.Get("rt", "off") != "off" ? "Not used while ray tracing is on" : null) : "Needs the title profile";
-                case "water": return Profile.Loaded ? null : "Needs the title profile";
+                case "ambient": return Profile.Loaded ? (s.Get("rt", "off") != "off" ? "Not used while ray tracing is on" : null) : ProfileStatus.Needed;
+                case "water": return Profile.Loaded ? null : ProfileStatus.Needed;
                 case "build": return DiagThere() ? null : "Needs victory-diag.exe beside Foxhound.exe (not in the release)";
             }
             return null;
@@ -440,7 +440,7 @@ namespace Foxhound {
             if (s.Get("water", "light") == "nopatches" && RowWhy(s, card, "water") != null) result.Add("Water without dark patches: " + Lower(RowWhy(s, card, "water")));
             // Only a value other than the default 0.8 is worth listing.
             if (s.Get("ambient", "0.8") != "0.8" && !Profile.Loaded)
-                result.Add("Dark areas " + s.Get("ambient", "0.8") + ": " + Lower("Needs the title profile"));
+                result.Add("Dark areas " + s.Get("ambient", "0.8") + ": " + Lower(ProfileStatus.Needed));
             return result;
         }
 
@@ -492,7 +492,7 @@ namespace Foxhound {
         public static Dictionary<string, string> GameEnvironment(Store s, Card card, string here) {
             var env = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             // Every launch starts from Base, split at the first '='. Later lines override some of
-            // its values: VICTORY_AMBIENT at 458, VICTORY_LEVELS_ON_DEMAND at 457 and
+            // its values: VICTORY_AMBIENT, VICTORY_LEVELS_ON_DEMAND and
             // VICTORY_HELPER_PRIORITY for Lossless Scaling. Keys are compared ignoring case, so a
             // key written in another case replaces the same entry.
             foreach (var item in Base) { int k = item.IndexOf('='); env[item.Substring(0, k)] = item.Substring(k + 1); }
